@@ -1,0 +1,174 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
+using Enterprise.XTrans;
+using Stubs;
+using Xunit;
+
+namespace Enterprise.XTrans.Tests
+{
+	/// <summary>
+	///   Composing, building, resetting and sending a transaction through Processor as a caller uses it
+	/// </summary>
+	public class ProcessorTests
+	{
+		private const string TripleDESKey = "0123456789ABCDEFFEDCBA98765432100011223344556677";
+
+		/// <summary>
+		///   Serves one connection with the stand-in gateway on a free loopback port
+		/// </summary>
+		/// <returns>The port the stand-in listens on</returns>
+		private static int serveOnce(string mode, string hexKey)
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			ProcessorServer server = new ProcessorServer(mode, hexKey);
+			Task.Run(() =>
+			{
+				server.Answer(listener.AcceptTcpClient());
+				listener.Stop();
+			});
+			return ((IPEndPoint)listener.LocalEndpoint).Port;
+		}
+
+		/// <summary>
+		///   A loopback port on which nothing listens
+		/// </summary>
+		private static int freePort()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		private static XmlDocument load(string xml)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			return doc;
+		}
+
+		[Fact]
+		public void SetValueFormsComposeFields()
+		{
+			Processor processor = new Processor("127.0.0.1", 1, "company", 1000);
+			processor.SetValue("PLAIN", "text");
+			processor.SetValue("ENCODED", "text", true);
+			processor.SetValue("TYPED", "text", "SUGGEST");
+			TransactionAttribute[] attributes = new TransactionAttribute[2];
+			attributes[0].Name = "A";
+			attributes[0].Value = "1";
+			attributes[1].Name = " ";
+			attributes[1].Value = "2";
+			processor.SetValue("LISTED", "text", attributes);
+
+			Assert.Equal("<TRANSACTION><FIELDS><FIELD KEY=\"PLAIN\">text</FIELD><FIELD KEY=\"ENCODED\">dGV4dA==</FIELD>"
+				+ "<FIELD KEY=\"TYPED\" TYPE=\"SUGGEST\">text</FIELD><FIELD KEY=\"LISTED\" A=\"1\">text</FIELD></FIELDS></TRANSACTION>",
+				processor.RequestXml);
+		}
+
+		[Fact]
+		public void BuildWrapsEncodedTransaction()
+		{
+			Processor processor = new Processor("127.0.0.1", 1, "company", 1000);
+			processor.SetValue("AMOUNT", "1.00");
+			Assert.Equal(string.Empty, processor.Build());
+			Assert.Equal(string.Empty, processor.Build());
+
+			string transaction = processor.RequestXml;
+			Assert.Equal("<REQUEST KEY=\"company\">" + Convert.ToBase64String(Encoding.ASCII.GetBytes(transaction)) + "</REQUEST>",
+				processor.RequestData);
+			XmlNodeList gateway = load(transaction).SelectNodes("/TRANSACTION/FIELDS/FIELD[@KEY='GATEWAY_OBJECT']");
+			Assert.Single(gateway);
+			Assert.Equal("XTRAN", ((XmlElement)gateway[0]).GetAttribute("TYPE"));
+			Assert.Equal("DOTNET", ((XmlElement)gateway[0]).GetAttribute("PLATFORM"));
+			Assert.NotEmpty(((XmlElement)gateway[0]).GetAttribute("VER"));
+
+			processor.NetKey = "net";
+			processor.Build();
+			Assert.StartsWith("<REQUEST KEY=\"company\" NETKEY=\"net\">", processor.RequestData);
+		}
+
+		[Fact]
+		public void BuildReportsKeyOfWrongSize()
+		{
+			Processor processor = new Processor("127.0.0.1", 1, "company", 1000);
+			processor.EncryptionMode = EncryptionModeType.DES;
+			processor.AddEncryptionKey("00112233445566778899AABBCCDDEEFF");
+
+			string error = processor.Build();
+			Assert.StartsWith("Building XML Failed : {Cause}", error);
+			Assert.Equal(error, processor.LastError);
+		}
+
+		[Fact]
+		public void ResetObjectsStartsNextTransaction()
+		{
+			Processor processor = new Processor("127.0.0.1", freePort(), "company", 1000);
+			processor.SetValue("AMOUNT", "1.00");
+			processor.Build();
+			Assert.NotEmpty(processor.ProcessRequest());
+
+			processor.ResetObjects();
+			Assert.Equal("<TRANSACTION><FIELDS /></TRANSACTION>", processor.RequestXml);
+			Assert.Equal(string.Empty, processor.RequestData);
+			Assert.Equal(string.Empty, processor.ResponseXml);
+			Assert.Equal(string.Empty, processor.LastError);
+		}
+
+		[Fact]
+		public void ProcessRequestReportsRefusedConnection()
+		{
+			Processor processor = new Processor("127.0.0.1", freePort(), "company", 1000);
+			processor.Build();
+			Assert.StartsWith("SOCKET_ERROR (Connect)", processor.ProcessRequest());
+		}
+
+		[Fact]
+		public void ProcessRequestRoundTripsPlain()
+		{
+			Processor processor = new Processor("localhost", serveOnce("NONE", string.Empty), "company", 5000);
+			processor.SetValue("AMOUNT", "1.00");
+			processor.SetValue("NAME", "Jane");
+			processor.Build();
+
+			Assert.Equal(string.Empty, processor.ProcessRequest());
+			Assert.StartsWith("<RESPONSE>", processor.ResponseData);
+			Assert.Equal(processor.RequestXml, processor.ResponseXml);
+		}
+
+		[Theory]
+		[InlineData(EncryptionModeType.Rijndael, "00112233445566778899AABBCCDDEEFF")]
+		[InlineData(EncryptionModeType.TripleDES, TripleDESKey)]
+		public void ProcessRequestRoundTripsEncrypted(EncryptionModeType mode, string hexKey)
+		{
+			Processor processor = new Processor("127.0.0.1", serveOnce(mode.ToString(), hexKey), "company", 5000);
+			processor.EncryptionMode = mode;
+			processor.AddEncryptionKey(hexKey);
+			processor.SetValue("AMOUNT", "1.00");
+			processor.SetValue("NAME", "Jane");
+			processor.Build();
+
+			Assert.Equal(string.Empty, processor.ProcessRequest());
+			Assert.Equal(processor.RequestXml, processor.ResponseXml);
+		}
+
+		[Fact]
+		public void ProcessRequestReportsOtherKey()
+		{
+			Processor processor = new Processor("127.0.0.1", serveOnce("TripleDES", TripleDESKey), "company", 5000);
+			processor.EncryptionMode = EncryptionModeType.TripleDES;
+			processor.AddEncryptionKey("FEDCBA98765432100123456789ABCDEF0011223344556677");
+			processor.SetValue("AMOUNT", "1.00");
+			processor.Build();
+
+			Assert.NotEmpty(processor.ProcessRequest());
+			Assert.DoesNotContain("AMOUNT", processor.ResponseXml);
+		}
+	}
+}
