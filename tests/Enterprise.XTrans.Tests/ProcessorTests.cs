@@ -46,13 +46,6 @@ namespace Enterprise.XTrans.Tests
 			return port;
 		}
 
-		private static XmlDocument load(string xml)
-		{
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml(xml);
-			return doc;
-		}
-
 		[Fact]
 		public void SetValueFormsComposeFields()
 		{
@@ -83,7 +76,9 @@ namespace Enterprise.XTrans.Tests
 			string transaction = processor.RequestXml;
 			Assert.Equal("<REQUEST KEY=\"company\">" + Convert.ToBase64String(Encoding.ASCII.GetBytes(transaction)) + "</REQUEST>",
 				processor.RequestData);
-			XmlNodeList gateway = load(transaction).SelectNodes("/TRANSACTION/FIELDS/FIELD[@KEY='GATEWAY_OBJECT']");
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(transaction);
+			XmlNodeList gateway = doc.SelectNodes("/TRANSACTION/FIELDS/FIELD[@KEY='GATEWAY_OBJECT']");
 			Assert.Single(gateway);
 			Assert.Equal("XTRAN", ((XmlElement)gateway[0]).GetAttribute("TYPE"));
 			Assert.Equal("DOTNET", ((XmlElement)gateway[0]).GetAttribute("PLATFORM"));
