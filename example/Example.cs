@@ -4,11 +4,14 @@ using Enterprise.XTrans;
 namespace Example
 {
 	/// <summary>
-	///   Sends one transaction from the command line:
-	///     Example HOST PORT COMPANYKEY MODE [HEXKEY] NAME=VALUE...
+	///   Sends one transaction from the command line
 	/// </summary>
 	public class Program
 	{
+		/// <summary>
+		///   Starts the example: Example HOST PORT COMPANYKEY MODE [HEXKEY] NAME=VALUE...
+		/// </summary>
+		/// <returns>0 when the response came back, 1 on an error</returns>
 		public static int Main(string[] args)
 		{
 			Processor processor = new Processor(args[0], int.Parse(args[1]), args[2], 5000);
