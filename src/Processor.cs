@@ -293,6 +293,7 @@ namespace Enterprise.XTrans
 		public string ProcessRequest()
 		{
 			errorMessage = string.Empty;
+			rawResponse = string.Empty;
 			bool bContinue = true;
 
 			Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -363,7 +364,7 @@ namespace Enterprise.XTrans
 						bytesReceived = sock.Receive(buffer, 0, SOCKET_BUF_SIZE, 0);
 						rawResponse += Encoding.ASCII.GetString(buffer, 0, bytesReceived);
 					}
-					while(bytesReceived >= SOCKET_BUF_SIZE && rawResponse.IndexOf("</RESPONSE>") <= -1);
+					while(bytesReceived > 0 && rawResponse.IndexOf("</RESPONSE>") <= -1);
 					
 					// Decode the response
 					decodeResponse(rawResponse);
@@ -584,7 +585,19 @@ namespace Enterprise.XTrans
 				MemoryStream memCrypt = new MemoryStream(encryptedBytes);
 				CryptoStream streamCrypt = new CryptoStream(memCrypt, decryptor, CryptoStreamMode.Read);
 				StreamReader streamDecrypt = new StreamReader(streamCrypt);
-				string decryptedData = streamDecrypt.ReadToEnd();
+				string decryptedData = string.Empty;
+				try
+				{
+					decryptedData = streamDecrypt.ReadToEnd();
+				}
+				catch(CryptographicException)
+				{
+					// Not encrypted with this key, left for the plain XML below; the next Build re-creates the spent decryptor
+					encryptor.Dispose();
+					decryptor.Dispose();
+					algorithm.Clear();
+					algorithm = null;
+				}
 				streamDecrypt.Close();
 				streamCrypt.Close();
 				memCrypt.Close();

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using Enterprise.XTrans;
@@ -18,17 +19,19 @@ namespace Enterprise.XTrans.Tests
 		private const string TripleDESKey = "0123456789ABCDEFFEDCBA98765432100011223344556677";
 
 		/// <summary>
-		///   Serves one connection with the stand-in gateway on a free loopback port
+		///   Serves one connection with each stand-in gateway in turn on a free loopback port
 		/// </summary>
-		/// <returns>The port the stand-in listens on</returns>
-		private static int serveOnce(string mode, string hexKey)
+		/// <returns>The port the stand-ins listen on</returns>
+		private static int serve(params ProcessorServer[] servers)
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
-			ProcessorServer server = new ProcessorServer(mode, hexKey);
 			Task.Run(() =>
 			{
-				server.Answer(listener.AcceptTcpClient());
+				foreach(ProcessorServer server in servers)
+				{
+					server.Answer(listener.AcceptTcpClient());
+				}
 				listener.Stop();
 			});
 			return ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -127,7 +130,7 @@ namespace Enterprise.XTrans.Tests
 		[Fact]
 		public void ProcessRequestRoundTripsPlain()
 		{
-			Processor processor = new Processor("localhost", serveOnce("NONE", string.Empty), "company", 5000);
+			Processor processor = new Processor("localhost", serve(new ProcessorServer("NONE", string.Empty)), "company", 5000);
 			processor.SetValue("AMOUNT", "1.00");
 			processor.SetValue("NAME", "Jane");
 			processor.Build();
@@ -137,12 +140,45 @@ namespace Enterprise.XTrans.Tests
 			Assert.Equal(processor.RequestXml, processor.ResponseXml);
 		}
 
+		[Fact]
+		public void ProcessRequestReadsResponseSentInPieces()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Processor processor = new Processor("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "company", 5000);
+			processor.SetValue("AMOUNT", "1.00");
+			processor.Build();
+			string answer = Convert.ToBase64String(Encoding.ASCII.GetBytes(processor.RequestXml));
+			Task.Run(() =>
+			{
+				using(TcpClient client = listener.AcceptTcpClient())
+				{
+					NetworkStream stream = client.GetStream();
+					byte[] buffer = new byte[1024];
+					string request = string.Empty;
+					while(request.IndexOf("</REQUEST>") < 0)
+					{
+						request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+					}
+					byte[] first = Encoding.ASCII.GetBytes("<RESPONSE>" + answer.Substring(0, 8));
+					stream.Write(first, 0, first.Length);
+					Thread.Sleep(200);
+					byte[] rest = Encoding.ASCII.GetBytes(answer.Substring(8) + "</RESPONSE>");
+					stream.Write(rest, 0, rest.Length);
+				}
+				listener.Stop();
+			});
+
+			Assert.Equal(string.Empty, processor.ProcessRequest());
+			Assert.Equal(processor.RequestXml, processor.ResponseXml);
+		}
+
 		[Theory]
 		[InlineData(EncryptionModeType.Rijndael, "00112233445566778899AABBCCDDEEFF")]
 		[InlineData(EncryptionModeType.TripleDES, TripleDESKey)]
 		public void ProcessRequestRoundTripsEncrypted(EncryptionModeType mode, string hexKey)
 		{
-			Processor processor = new Processor("127.0.0.1", serveOnce(mode.ToString(), hexKey), "company", 5000);
+			Processor processor = new Processor("127.0.0.1", serve(new ProcessorServer(mode.ToString(), hexKey)), "company", 5000);
 			processor.EncryptionMode = mode;
 			processor.AddEncryptionKey(hexKey);
 			processor.SetValue("AMOUNT", "1.00");
@@ -154,16 +190,22 @@ namespace Enterprise.XTrans.Tests
 		}
 
 		[Fact]
-		public void ProcessRequestReportsOtherKey()
+		public void ProcessRequestLoadsUnencryptedReply()
 		{
-			Processor processor = new Processor("127.0.0.1", serveOnce("TripleDES", TripleDESKey), "company", 5000);
+			Processor processor = new Processor("127.0.0.1",
+				serve(new ProcessorServer("NONE", string.Empty), new ProcessorServer("TripleDES", TripleDESKey)), "company", 5000);
 			processor.EncryptionMode = EncryptionModeType.TripleDES;
-			processor.AddEncryptionKey("FEDCBA98765432100123456789ABCDEF0011223344556677");
+			processor.AddEncryptionKey(TripleDESKey);
 			processor.SetValue("AMOUNT", "1.00");
 			processor.Build();
+			Assert.Equal(string.Empty, processor.ProcessRequest());
+			Assert.StartsWith("<ERROR>", processor.ResponseXml);
 
-			Assert.NotEmpty(processor.ProcessRequest());
-			Assert.DoesNotContain("AMOUNT", processor.ResponseXml);
+			processor.ResetObjects();
+			processor.SetValue("AMOUNT", "2.00");
+			processor.Build();
+			Assert.Equal(string.Empty, processor.ProcessRequest());
+			Assert.Equal(processor.RequestXml, processor.ResponseXml);
 		}
 	}
 }
