@@ -233,11 +233,11 @@ namespace Enterprise.XTrans
 			XmlElement elem = (XmlElement)elemFields.AppendChild(docRequest.CreateElement("FIELD"));
 			elem.SetAttribute("KEY", KeyName);
 			elem.AppendChild(docRequest.CreateTextNode(KeyValue));
-			foreach(TransactionAttribute f in attributes)
+			foreach(TransactionAttribute attribute in attributes)
 			{
-				if(f.Name.Trim().Length > 0)
+				if(attribute.Name.Trim().Length > 0)
 				{
-					elem.SetAttribute(f.Name, f.Value);
+					elem.SetAttribute(attribute.Name, attribute.Value);
 				}
 			}
 		}
@@ -458,13 +458,13 @@ namespace Enterprise.XTrans
 		{
 			// Validate if the address is an IP 
 			bool isIP = true;
-			string[] s1 = this.address.Split('.');
+			string[] octets = this.address.Split('.');
 			
-			if(s1.Length == 4)
+			if(octets.Length == 4)
 			{
-				foreach(string s2 in s1)
+				foreach(string octet in octets)
 				{
-					if(s2.Length > 3)
+					if(octet.Length > 3)
 					{
 						isIP = false;
 						break;
@@ -472,9 +472,9 @@ namespace Enterprise.XTrans
 				}
 				if(isIP == true)
 				{
-					foreach (byte b3 in System.Text.Encoding.ASCII.GetBytes(string.Concat(s1)))
+					foreach (byte character in System.Text.Encoding.ASCII.GetBytes(string.Concat(octets)))
 					{
-						if (b3 < 48 || b3 > 57)
+						if (character < 48 || character > 57)
 						{
 							isIP = false;
 							break;
@@ -644,13 +644,13 @@ namespace Enterprise.XTrans
 			int arrayLen = hexString.Length / 2;
 			byte[] convArray = new byte[arrayLen];
 
-			int hs = 0;
-			int ha = 0;
-			while(hs < hexString.Length)
+			int hexPosition = 0;
+			int arrayPosition = 0;
+			while(hexPosition < hexString.Length)
 			{
-				convArray[ha] = Convert.ToByte(Convert.ToInt32(hexString.Substring(hs,2),16));
-				hs+=2;
-				ha++;
+				convArray[arrayPosition] = Convert.ToByte(Convert.ToInt32(hexString.Substring(hexPosition,2),16));
+				hexPosition+=2;
+				arrayPosition++;
 			}
 			return convArray;
 		}
