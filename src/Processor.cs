@@ -37,7 +37,7 @@ namespace Enterprise.XTrans
 		private IPEndPoint ipep				= null;			// EndPoint for Socket
 		private int timeout					= -1;			// Time to wait for processor
 		private string netKey				= string.Empty;	// Network ID / Name
-		private string conbr				= string.Empty;	// Companyh#
+		private string conbr				= string.Empty;	// Company#
 		
 		private XmlDocument docRequest		= null;			// Request XML Document
 		private XmlDocument docResponse		= null;			// Response XML Document
@@ -172,7 +172,7 @@ namespace Enterprise.XTrans
 			// Build IPEndPoint
 			setIPEndPoint();
 
-			// Create new xml documenta and structure
+			// Create new xml document and structure
 			docRequest = new XmlDocument();
 			XmlElement elemTrans = (XmlElement)docRequest.AppendChild(docRequest.CreateElement("TRANSACTION"));
 			elemFields = (XmlElement)elemTrans.AppendChild(docRequest.CreateElement("FIELDS"));
@@ -327,7 +327,7 @@ namespace Enterprise.XTrans
 					{
 						throw new ApplicationException("SOCKET_ERROR (Send): Socket not connected.");
 					}
-					byte[] bTransmit = System.Text.Encoding.ASCII.GetBytes(transmissionString);
+					byte[] bTransmit = Encoding.ASCII.GetBytes(transmissionString);
 					sock.Send(bTransmit);
 				}
 				catch(SocketException e)
@@ -472,7 +472,7 @@ namespace Enterprise.XTrans
 				}
 				if(isIP == true)
 				{
-					foreach (byte character in System.Text.Encoding.ASCII.GetBytes(string.Concat(octets)))
+					foreach (byte character in Encoding.ASCII.GetBytes(string.Concat(octets)))
 					{
 						if (character < 48 || character > 57)
 						{
@@ -648,7 +648,7 @@ namespace Enterprise.XTrans
 			int arrayPosition = 0;
 			while(hexPosition < hexString.Length)
 			{
-				convArray[arrayPosition] = Convert.ToByte(Convert.ToInt32(hexString.Substring(hexPosition,2),16));
+				convArray[arrayPosition] = Convert.ToByte(hexString.Substring(hexPosition,2),16);
 				hexPosition+=2;
 				arrayPosition++;
 			}
